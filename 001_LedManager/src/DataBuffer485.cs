@@ -291,8 +291,8 @@ namespace LedManager
 
                 int k = 0;
                 int myBodyLen = byTemp.Length;
-                // 10 = 11 header bytes minus the 0xFE, plus the XOR byte, so length = whole frame
-                // size - 1. Example: 6 text bytes give myLen 16 and 17 bytes written.
+                // 10 = the header bytes after the 0xFE; length counts from byte 1 to the end of the
+                // text. Example: 6 text bytes give myLen 16, and the frame with its XOR is 18 bytes.
                 myLen = myBodyLen + 10;           //报文总长度(包括帧尾)
                 dataBuf[k++] = 254;//头
                 dataBuf[k++] = (byte)addr;//地址
@@ -314,10 +314,8 @@ namespace LedManager
                 dataBuf[k++] = Xor;
 
 
-                // Copies myLen bytes, which is one short of k, so the trailing XOR byte written
-                // above is not in the returned array.
-                byte[] dataBufBack = new byte[myLen];
-                Array.Copy(dataBuf, dataBufBack, myLen);
+                byte[] dataBufBack = new byte[k];
+                Array.Copy(dataBuf, dataBufBack, k);
                 return dataBufBack;
             }
 
