@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Communication;
 using LedManager;
 using Xunit;
 using static LedTest.Tests.Setup;
