@@ -28,17 +28,15 @@ namespace LedManager
         /// </summary>
         public static byte[] NmDataBuff(PageClass _page, int ledColor, bool flag)
         {
-            bool isNm = false;
             int nmTemplen = 5; //数据总长度，含结尾 5 字节
             for (int i = 0; i < _page.Sucai.Count; i++)
             {
                 if (_page.Sucai[i].SucaiType == 2)
                 {
-                    isNm = true;
                     nmTemplen = nmTemplen + 62 + Encoding.GetEncoding("gb2312").GetBytes(_page.Sucai[i].SucaiText).Length;
                 }
             }
-            if (!isNm)
+            if (nmTemplen == 5)
                 return null;
             byte[] mybuffer = NewFrame(0x54, nmTemplen);
             int k = 17;
