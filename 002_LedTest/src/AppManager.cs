@@ -74,7 +74,8 @@ namespace LedTest
                         Parity = Parity.None
                     };
                     serialPort.Open();
-                    Thread th232 = new Thread(() => { Send232();  });
+                    // Stop may close the port between the sender's IsOpen check and its Write.
+                    Thread th232 = new Thread(() => { try { Send232(); } catch (InvalidOperationException) { } });
                     th232.IsBackground = true;
                     th232.Start();
 
@@ -93,7 +94,7 @@ namespace LedTest
                         Parity = Parity.None
                     };
                     serialPort.Open();
-                    Thread th485 = new Thread(() => { Send485(); });
+                    Thread th485 = new Thread(() => { try { Send485(); } catch (InvalidOperationException) { } });
                     th485.IsBackground = true;
                     th485.Start();
 
@@ -104,15 +105,22 @@ namespace LedTest
 
         private static void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            int n = serialPort.BytesToRead;
-            // The 20 ms wait lets the rest of a reply reach the buffer, so one reply usually
-            // becomes one log line instead of several fragments.
-            if (n > 0)
-                System.Threading.Thread.Sleep(20); // 这行很必要的
-            n = serialPort.BytesToRead;
-            byte[] buf = new byte[n];
-            serialPort.Read(buf, 0, n);
-            AddLog(buf,1); //这句是串口接收到得数据，可以用来比较，或者放在界面上
+            try
+            {
+                int n = serialPort.BytesToRead;
+                // The 20 ms wait lets the rest of a reply reach the buffer, so one reply usually
+                // becomes one log line instead of several fragments.
+                if (n > 0)
+                    System.Threading.Thread.Sleep(20); // 这行很必要的
+                n = serialPort.BytesToRead;
+                byte[] buf = new byte[n];
+                serialPort.Read(buf, 0, n);
+                AddLog(buf,1); //这句是串口接收到得数据，可以用来比较，或者放在界面上
+            }
+            catch (InvalidOperationException)
+            {
+                // Stop closed the port during the wait
+            }
         }
 
         /// <summary>
@@ -315,7 +323,8 @@ namespace LedTest
 
         static void AddLog(string msg)
         {
-            logMsgs.Add(DateTime.Now.ToString() + " " + msg);
+            lock (logMsgs)
+                logMsgs.Add(DateTime.Now.ToString() + " " + msg);
         }
 
         /// <summary>
@@ -325,7 +334,9 @@ namespace LedTest
         {
             // Type 0 is logged as sent and any other value as received.
             string typeMsg = type == 0 ? "发送： " : "接收： ";
-            logMsgs.Add("【"+DateTime.Now.ToString() +"】 "+typeMsg+ bytesToString(buf));
+            // The sender, the UDP receiver and the serial handler log from their own threads.
+            lock (logMsgs)
+                logMsgs.Add("【"+DateTime.Now.ToString() +"】 "+typeMsg+ bytesToString(buf));
         }
 
         //私有命令，接收返回值
@@ -348,17 +359,19 @@ namespace LedTest
         /// <returns></returns>
         public static List<string> GetLogMsgs()
         {
-            // Copies the pending entries and then clears them. If the copy throws, for example
-            // when a worker thread adds an entry during enumeration, nothing is cleared. The
-            // partial copy is returned, and those entries come back again on the next call.
+            // Copies the pending entries and then clears them, under AddLog's lock, so no entry
+            // is added between the copy and the clear.
             List<string> rMsgs = new List<string>();
             try
             {
-                foreach (var item in logMsgs)
+                lock (logMsgs)
                 {
-                    rMsgs.Add(item);
+                    foreach (var item in logMsgs)
+                    {
+                        rMsgs.Add(item);
+                    }
+                    logMsgs.Clear();
                 }
-                logMsgs.Clear();
             }
             catch
             {

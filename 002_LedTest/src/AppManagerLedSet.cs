@@ -85,8 +85,9 @@ namespace LedTest
                     
                     serialPort.Write(buf, 0, buf.Length);
 
-                    // The handler removes itself after the first reply, so each call adds exactly
-                    // one subscription.
+                    // The handler removes itself after the first reply; one left by a call that got
+                    // no reply is removed here, so each call leaves exactly one subscription.
+                    serialPort.DataReceived -= SerialPort_DataReceived;
                     serialPort.DataReceived += SerialPort_DataReceived;
                     break;
             }
@@ -250,6 +251,7 @@ namespace LedTest
 
                     serialPort.Write(buf, 0, buf.Length);
 
+                    serialPort.DataReceived -= SerialPort_DataReceived;
                     serialPort.DataReceived += SerialPort_DataReceived;
                     break;
             }

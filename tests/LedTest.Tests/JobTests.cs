@@ -70,7 +70,7 @@ namespace LedTest.Tests
             Assert.Throws<SocketException>(() => card.Receive(ref from));
         }
 
-        /// <summary>Pushes Board(nmText) over a socat pair, answers once, sees the answer logged, stops; gives the frames sent.</summary>
+        /// <summary>Pushes Board(nmText) over a socat pair, answers, sees the answer logged, answers again and stops at once; gives the frames sent.</summary>
         static List<byte[]> PushOverSerial(int type, int addr, string nmText)
         {
             var socat = Socat("/tmp/ledTestPush_");
@@ -82,6 +82,8 @@ namespace LedTest.Tests
                 List<byte[]> frames = Frames(ReadFor(card, 400));
                 card.Write(new byte[] { 0xFE, (byte)type }, 0, 2);
                 Assert.True(LogShows("接收", new byte[] { 0xFE, (byte)type }));
+                card.Write(new byte[] { 0xFE, (byte)type }, 0, 2);
+                Thread.Sleep(10); // stop while the handler waits for the rest of this answer
                 AppManager.Stop();
                 Thread.Sleep(300);
                 return frames;
@@ -181,6 +183,8 @@ namespace LedTest.Tests
             try
             {
                 using SerialPort card = Open("/tmp/ledTestSet_1");
+                AppManagerLedSet.Set(1, "-", "/tmp/ledTestSet_0", 1, 1, 0, "hello", 2, 16, 1);
+                Assert.Equal(0xF5, ReadFor(card, 200)[8]); // not answered
                 AppManagerLedSet.Set(1, "-", "/tmp/ledTestSet_0", 1, 1, 0, "hello", 2, 16, 1);
                 Assert.Equal(0xF5, ReadFor(card, 200)[8]);
                 card.Write(Reply(0xF5, 20), 0, 20);
