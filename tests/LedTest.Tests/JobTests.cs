@@ -18,7 +18,7 @@ namespace LedTest.Tests
         [Fact]
         public void SettingsLoadSaveAndDefault()
         {
-            string shipped = Path.Combine(AppContext.BaseDirectory, "../../../../../002_LedTest/ledConfig.xml");
+            string shipped = Path.Combine(AppContext.BaseDirectory, "../../../../../LedTest/ledConfig.xml");
             string dir = Directory.CreateTempSubdirectory().FullName;
             string old = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(dir);
