@@ -67,13 +67,13 @@ namespace LedManager
                 if (_page.Sucai[i].SucaiType == 1)
                 {
                     // Only the low 8 bits of the UID fit; values above 255 wrap.
-                    mybuffer[k++] =(byte)( Convert.ToInt32(_page.Sucai[i].SucaiUid));
+                    mybuffer[k++] = (byte)_page.Sucai[i].SucaiUid;
                     mybuffer[k++] = 0;
                     // The same colour goes in both nibbles, so colours must stay within 0..15.
-                    mybuffer[k++] = (byte)(Convert.ToInt32(_page.Sucai[i].SucaiColor) << 4 | Convert.ToInt32(_page.Sucai[i].SucaiColor));
+                    mybuffer[k++] = (byte)(_page.Sucai[i].SucaiColor << 4 | _page.Sucai[i].SucaiColor);
                     // Font in the high nibble, size in the low nibble; each must be 0..15 or bits
                     // spill into the other.
-                    mybuffer[k++] = (byte)(Convert.ToInt32(_page.Sucai[i].SucaiFont) << 4 | Convert.ToInt32(_page.Sucai[i].SucaiSize));
+                    mybuffer[k++] = (byte)(_page.Sucai[i].SucaiFont << 4 | _page.Sucai[i].SucaiSize);
                     int byteslen = 0;
                     if (Encoding.GetEncoding("gb2312").GetBytes(_page.Sucai[i].SucaiText).Length <= 16)
                     {
@@ -274,8 +274,7 @@ namespace LedManager
         /// </summary>
         public static byte[] VoiceBuff(string _voicetext,int addr)
         {
-            string voicetext = _voicetext;
-            if (voicetext == null)
+            if (_voicetext == null)
             {
                 return null;
             }
@@ -283,10 +282,8 @@ namespace LedManager
             {
                 byte[] dataBuf = new byte[1024];
 
-                byte[] byTemp = Encoding.GetEncoding("gb2312").GetBytes(voicetext);
+                byte[] byTemp = Encoding.GetEncoding("gb2312").GetBytes(_voicetext);
                 int myLen = 0;
-
-                int RetLen = 0;
 
 
                 int k = 0;

@@ -67,7 +67,7 @@ namespace LedManager
                         break;
                     string value = System.Text.Encoding.GetEncoding("gb2312").GetString(_buf, k, bufLen);
                     k = k + bufLen;
-                    returndic.Add((UInt64)ui, value);
+                    returndic.Add(ui, value);
                 }
             }
             return returndic;
