@@ -13,7 +13,7 @@ using static LedTest.Tests.Setup;
 
 namespace LedTest.Tests
 {
-    public class JobTests
+    public class ProgramTests
     {
         [Fact]
         public void SettingsLoadSaveAndDefault()

@@ -7,7 +7,7 @@ using static LedTest.Tests.Setup;
 
 namespace LedTest.Tests
 {
-    public class RuleTests
+    public class FrameTests
     {
         [Fact]
         public void DataBufferFramesReadBackByUnbuffer()
