@@ -36,7 +36,7 @@ namespace LedTest
         /// <summary>
         /// 波特率
         /// </summary>
-        public static int rs485Badurt;
+        public static int rs485Baudrate;
 
         /// <summary>
         /// 单元板高度
@@ -53,9 +53,9 @@ namespace LedTest
         /// Type 0 is UDP and type 1 is serial. The frame is built before any transport is opened,
         /// and flag_Result is reset to 0 so the caller can poll for the reply.
         /// </summary>
-        public static void Set(int type, string ip, string port, int show, int voice, int device, string voiceContent,int rs485Badurt, int unitHeight, int colorOrder)
+        public static void Set(int type, string ip, string port, int show, int voice, int device, string voiceContent,int rs485Baudrate, int unitHeight, int colorOrder)
         {
-            byte[] buf = SetBuffer(show,voice,device,voiceContent, rs485Badurt, unitHeight, colorOrder);
+            byte[] buf = SetBuffer(show,voice,device,voiceContent, rs485Baudrate, unitHeight, colorOrder);
             flag_Result = 0;
             switch (type)
             {
@@ -139,7 +139,7 @@ namespace LedTest
         /// little-endian at 13–16. Settings sit at 29–34, the voice text at 37–68, and the frame
         /// ends with 0xFF 0xFF.
         /// </summary>
-        static byte[] SetBuffer(int show,int voice,int device,string voiceContent, int rs485Badurt, int unitHeight, int colorOrder)
+        static byte[] SetBuffer(int show,int voice,int device,string voiceContent, int rs485Baudrate, int unitHeight, int colorOrder)
         {
             byte[] buf = new byte[1024];
             byte[] bVoiceContent = Encoding.GetEncoding("gb2312").GetBytes(voiceContent);
@@ -180,7 +180,7 @@ namespace LedTest
             buf[index++] = (byte)show;
             buf[index++] = (byte)voice;
             buf[index++] = (byte)device;
-            buf[index++] = (byte)rs485Badurt;
+            buf[index++] = (byte)rs485Baudrate;
             buf[index++] = (byte)unitHeight;
             buf[index++] = (byte)colorOrder;
             buf[index++] = 0x11;
@@ -261,7 +261,7 @@ namespace LedTest
         /// Produces the same layout as SetBuffer, but offset 8 holds command 0xF6. The defaults
         /// only fill the payload positions.
         /// </summary>
-        private static byte[] ReadBuffer(int show = 1, int voice = 1, int device = 0, string voiceContent = "", int rs485Badurt = 1, int unitHeight = 0, int colorOrder = 0)
+        private static byte[] ReadBuffer(int show = 1, int voice = 1, int device = 0, string voiceContent = "", int rs485Baudrate = 1, int unitHeight = 0, int colorOrder = 0)
         {
             byte[] buf = new byte[1024];
             byte[] bVoiceContent = Encoding.GetEncoding("gb2312").GetBytes(voiceContent);
@@ -300,7 +300,7 @@ namespace LedTest
             buf[index++] = (byte)show;
             buf[index++] = (byte)voice;
             buf[index++] = (byte)device;
-            buf[index++] = (byte)rs485Badurt;
+            buf[index++] = (byte)rs485Baudrate;
             buf[index++] = (byte)unitHeight;
             buf[index++] = (byte)colorOrder;
             buf[index++] = 0x11;
@@ -354,7 +354,7 @@ namespace LedTest
             voice = buf[27] == 255 ? 1:buf[28];
             device = buf[27] == 255 ? 0:buf[29];
             // A baud code outside 1–5 is replaced by 1, e.g. 0 or 9 both read back as 1.
-            rs485Badurt= buf[27] == 255 ? 1 :(buf[30]<=5 && buf[30] >= 1) ? buf[30]:1; //如果接收到得波特率1-5之间，则按常规波特率处理，否则统一默认为9600
+            rs485Baudrate= buf[27] == 255 ? 1 :(buf[30]<=5 && buf[30] >= 1) ? buf[30]:1; //如果接收到得波特率1-5之间，则按常规波特率处理，否则统一默认为9600
             unitHeight = buf[27] == 255 ? 0 : buf[31];
             colorOrder = buf[27] == 255 ? 0 : buf[32];
             byte[] bVoice = new byte[32];

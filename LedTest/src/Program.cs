@@ -35,9 +35,9 @@ namespace LedTest
                     {
                         AppManagerLedSet.Read(Num(w[1]), w[2], w[3]);
                         if (WaitResult() == 2)
-                            Console.WriteLine("show {0} voice {1} device {2} voiceContent [{3}] rs485Badurt {4} unitHeight {5} colorOrder {6}",
+                            Console.WriteLine("show {0} voice {1} device {2} voiceContent [{3}] rs485Baudrate {4} unitHeight {5} colorOrder {6}",
                                 AppManagerLedSet.show, AppManagerLedSet.voice, AppManagerLedSet.device, AppManagerLedSet.voiceContent,
-                                AppManagerLedSet.rs485Badurt, AppManagerLedSet.unitHeight, AppManagerLedSet.colorOrder);
+                                AppManagerLedSet.rs485Baudrate, AppManagerLedSet.unitHeight, AppManagerLedSet.colorOrder);
                     }
                     else
                         Console.WriteLine("unknown command: " + w[0]);

@@ -167,12 +167,12 @@ namespace LedTest.Tests
             byte[] fields = new byte[] { 3, 0, 1, 4, 16, 2, 0, 0, (byte)'a', (byte)'b' };
             Assert.Equal(2, Exchange(read, Reply(0xF6, 85, 27, fields)));
             Assert.Equal(new object[] { 3, 0, 1, 4, 16, 2 }, new object[] { AppManagerLedSet.show, AppManagerLedSet.voice,
-                AppManagerLedSet.device, AppManagerLedSet.rs485Badurt, AppManagerLedSet.unitHeight, AppManagerLedSet.colorOrder });
+                AppManagerLedSet.device, AppManagerLedSet.rs485Baudrate, AppManagerLedSet.unitHeight, AppManagerLedSet.colorOrder });
             Assert.StartsWith("ab\0", AppManagerLedSet.voiceContent);
 
             Assert.Equal(2, Exchange(read, Reply(0xF6, 85, 27, 255, 7, 7, 7, 7, 7)));
             Assert.Equal(new object[] { 1, 1, 0, 1, 0, 0 }, new object[] { AppManagerLedSet.show, AppManagerLedSet.voice,
-                AppManagerLedSet.device, AppManagerLedSet.rs485Badurt, AppManagerLedSet.unitHeight, AppManagerLedSet.colorOrder });
+                AppManagerLedSet.device, AppManagerLedSet.rs485Baudrate, AppManagerLedSet.unitHeight, AppManagerLedSet.colorOrder });
             Assert.Equal(-2, Exchange(read, Reply(0xF6, 40)));
         }
 
